@@ -1,0 +1,77 @@
+using System.IO;
+using System.Xml;
+using System.Collections;
+
+namespace ADCHNET
+{
+	/// <summary>
+	/// Reads name/value pairs from a configuration file in xml
+	/// </summary>
+	public class Configuration
+	{
+		private Hashtable mConfigurationTable;
+
+		public Configuration()
+		{
+			mConfigurationTable = new Hashtable();
+		}
+
+		public object GetValue(string key)
+		{
+			if (mConfigurationTable.ContainsKey(key))
+			{
+				return mConfigurationTable[key];
+			}
+
+			return null;
+		}
+
+		public void SetValue(string key, object value)
+		{
+			mConfigurationTable[key] = value;
+		}
+
+		public void LoadFromFile(string file)
+		{
+			mConfigurationTable.Clear();
+
+			XmlDocument doc = new XmlDocument();
+			doc.XmlResolver = null;
+			doc.Load(new FileStream(file, System.IO.FileMode.Open));
+
+			XmlElement node = doc.DocumentElement;
+			foreach (XmlNode n in node)
+			{
+
+				if (n is XmlElement)
+				{
+					XmlElement el = n as XmlElement;
+					
+					string name = el.GetAttribute("name");
+					string type = el.GetAttribute("type");
+					object value = null;
+
+					if (type == "string")
+					{
+						value = (string)el.GetAttribute("value");
+					}
+					else if (type == "int")
+					{
+						value = (int)int.Parse(el.GetAttribute("value"));
+					}
+					else if (type == "long")
+					{
+						value = (long)long.Parse(el.GetAttribute("value"));
+					}
+					else if (type == "bool")
+					{
+						value = (bool)bool.Parse(el.GetAttribute("value"));
+					}
+
+					SetValue(name, value);
+				}
+			}
+		}
+
+	}
+}
