@@ -85,6 +85,9 @@ namespace ADCHNET
 
 		public void SetPassword(string privateId, string password)
 		{
+			if (mUserTable.ContainsKey(privateId)) {
+				((User) mUserTable[privateId]).Password = password;
+			}
 		}
 
 		/// <summary>
@@ -145,6 +148,9 @@ namespace ADCHNET
 		{
 			get {
 				return mPassword;
+			}
+			set {
+				mPassword = value;
 			}
 		}
 

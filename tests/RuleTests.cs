@@ -79,5 +79,13 @@ namespace ADCHNET.Tests
 			Assert.True(users.GetPrivilege("unknown", PrivilegeTypeCode.Chat));
 		}
 
+		[Fact]
+		public void SetPasswordChangesTheRegisteredPassword()
+		{
+			Users users = new Users();
+			users.AddUser("setpassword", "old");
+			users.SetPassword("setpassword", "new");
+			Assert.Equal("new", users.GetPassword("setpassword"));
+		}
 	}
 }
