@@ -1,4 +1,3 @@
-using System.Text;
 using System.Collections;
 
 namespace ADCHNET
@@ -20,26 +19,13 @@ namespace ADCHNET
 		/// <summary>
 		/// Parses a chat command given the text of a MSG parameter
 		/// </summary>
-		/// <param name="message">Chat text, ADC-escaped</param>
+		/// <param name="message">Chat text, as Command unescaped it</param>
 		public void ParseMessage(string message)
 		{
-			StringBuilder text = new StringBuilder();
-
-			int i;
-			for (i = 0; i < message.Length; i++)
-			{
-				char c = message[i];
-				if (c == '\\' && i + 1 < message.Length)
-				{
-					i++;
-					c = message[i] == 's' ? ' ' : message[i] == 'n' ? '\n' : message[i];
-				}
-				text.Append(c);
-			}
-
-			string[] parts = text.ToString().Split(' ');
+			string[] parts = message.Split(' ');
 			mIdentifier = parts[0];
 
+			int i;
 			for (i = 1; i < parts.Length; i++)
 			{
 				mParameters.Add(parts[i]);

@@ -99,7 +99,19 @@ namespace ADCHNET
 			int i;
 			for (i = pos; i < parts.Length; i++)
 			{
-				mParameters.Add(parts[i]);
+				StringBuilder value = new StringBuilder();
+				int j;
+				for (j = 0; j < parts[i].Length; j++)
+				{
+					char c = parts[i][j];
+					if (c == '\\' && j + 1 < parts[i].Length)
+					{
+						j++;
+						c = parts[i][j] == 's' ? ' ' : parts[i][j] == 'n' ? '\n' : parts[i][j];
+					}
+					value.Append(c);
+				}
+				mParameters.Add(value.ToString());
 			}
 		}
 
@@ -127,6 +139,7 @@ namespace ADCHNET
 			for (i = 0; i < mParameters.Count; i++)
 			{
 				string value = (string)mParameters[i];
+				value = value.Replace("\\", "\\\\");
 				value = value.Replace(" ", "\\s");
 				value = value.Replace("\n", "\\n");
 				result += value + " ";
@@ -230,7 +243,7 @@ namespace ADCHNET
 		{
 			string result = Encoding.UTF8.GetString(buffer, 0, length);
 			
-			result.Trim();
+			result = result.Trim();
 			
 			return result;
 		}
@@ -254,9 +267,9 @@ namespace ADCHNET
 		
 			string[] parts = message.Split( '\n' );
 
-			foreach (string part in parts)
+			foreach (string segment in parts)
 			{
-				part.Trim();
+				string part = segment.Trim();
 				if (part.Length > 0)
 				{
 					Command c = new Command();

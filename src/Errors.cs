@@ -15,7 +15,9 @@ namespace ADCHNET
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.XmlResolver = null;
-			doc.Load(new FileStream(file, System.IO.FileMode.Open));
+			using (FileStream stream = new FileStream(file, System.IO.FileMode.Open)) {
+				doc.Load(stream);
+			}
 
 
 			XmlElement node = doc.DocumentElement;

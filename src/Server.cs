@@ -79,11 +79,14 @@ namespace ADCHNET{
 				
 				string file = (string) Server.GetConfiguration().GetValue("LogFile");
 				
-				try{
-					StreamWriter sw = new StreamWriter(file, true);
-					sw.WriteLine(msg);
-					sw.Close();
-				}catch(Exception){}
+				// Client threads log at the same time; one writer at a time keeps the file free.
+				lock(this){
+					try{
+						StreamWriter sw = new StreamWriter(file, true);
+						sw.WriteLine(msg);
+						sw.Close();
+					}catch(Exception){}
+				}
 			}
 		}
 		

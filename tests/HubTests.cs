@@ -36,10 +36,10 @@ namespace ADCHNET.Tests
 				Assert.Null(broken.Read());
 				hub.WaitForOutput("[Error]");
 
-				// A command split over two reads, then two commands in one
+				// A command split over two reads, then two commands in one, with CRLF and a blank line
 				client.Write("HSUP AD");
 				Thread.Sleep(200);
-				client.Write("BASE\nHSUP ADBASE\n");
+				client.Write("BASE\r\n \r\nHSUP ADBASE\n");
 				Assert.Equal("ISUP ADBASE", client.Read());
 				string sid = client.Read();
 				Assert.Matches("^ISID [A-Z2-7]{4}$", sid);

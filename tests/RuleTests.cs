@@ -19,7 +19,7 @@ namespace ADCHNET.Tests
 			Assert.Equal("MSG", direct.ActionType);
 			Assert.Equal("AAAB", direct.SessionId);
 			Assert.Equal("AAAC", direct.TargetSessionId);
-			Assert.Equal("hello\\sthere", direct.GetParam(0));
+			Assert.Equal("hello there", direct.GetParam(0));
 			Assert.Equal("AAAB", direct.GetParam("PM"));
 			Assert.Equal("", direct.GetParam("XX"));
 			Assert.Equal("DMSG AAAB AAAC hello\\sthere PMAAAB", direct.ToString());
@@ -39,8 +39,11 @@ namespace ADCHNET.Tests
 		[Fact]
 		public void ChatCommandUnescapesAndSplitsTheText()
 		{
+			Command message = new Command();
+			message.ParseMessage("BMSG AAAB /kick\\sbob\\sback\\\\slash");
+
 			ChatCommand command = new ChatCommand();
-			command.ParseMessage("/kick\\sbob\\sback\\\\slash");
+			command.ParseMessage(message.GetParam(0));
 			Assert.Equal("/kick", command.Identifier);
 			Assert.Equal("bob", command.GetParam(0));
 			Assert.Equal("back\\slash", command.GetParam(1));
