@@ -216,19 +216,18 @@ namespace ADCHNET
 		/// </summary>
 		public void UpdateInfo(Command command)
 		{
-			string[] fields = command.ToString().Split(' ');
-
 			lock (mInfo)
 			{
-				for (int i = 2; i < fields.Length; i++)
+				for (int i = 0; i < command.ParamCount; i++)
 				{
-					if (fields[i].Length < 2)
+					string field = command.GetParam(i);
+					if (field.Length < 2)
 					{
 						continue;
 					}
 
-					string name = fields[i].Substring(0, 2);
-					string value = fields[i].Substring(2);
+					string name = field.Substring(0, 2);
+					string value = field.Substring(2);
 
 					// The private id stays with the hub, and the address is the one the hub sees
 					if (name == "PD")

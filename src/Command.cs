@@ -179,6 +179,11 @@ namespace ADCHNET
 			get {return mTargetSid;}
 		}
 
+		public int ParamCount
+		{
+			get {return mParameters.Count;}
+		}
+
 		public bool HasParam(string name)
 		{
 			foreach (string s in mParameters)

@@ -60,10 +60,10 @@ namespace ADCHNET.Tests
 			using (HubProcess hub = new HubProcess().Start())
 			using (AdcClient alice = hub.Connect().Handshake())
 			{
-				alice.SendInfo("alice", AdcClient.Pid("alice"));
+				alice.SendInfo("alice\\sjones", AdcClient.Pid("alice"));
 				Assert.StartsWith(Welcome, alice.Read());
 				string info = alice.Read();
-				Assert.Equal("BINF " + alice.Sid + " ID" + AdcClient.Cid(AdcClient.Pid("alice")) + " NIalice I4127.0.0.1", info);
+				Assert.Equal("BINF " + alice.Sid + " ID" + AdcClient.Cid(AdcClient.Pid("alice")) + " NIalice\\sjones I4127.0.0.1", info);
 
 				using (AdcClient bob = hub.Connect().Handshake())
 				{
