@@ -345,7 +345,7 @@ namespace ADCHNET
 					if (!(bool)Server.GetConfiguration().GetValue("AllowUnregisteredUsers"))
 					{
 						// Send message to client stating they are not allowed
-						Command error = new Command(Command.MessageTypeInfo, "STA");
+						Command error = new Command(Command.MessageTypeInfo, Command.ActionSTA);
 						error.AddParam("226");
 						error.AddParam(Server.GetErrors().GetMessage(26));
 						client.Send(error.ToString());
@@ -369,7 +369,7 @@ namespace ADCHNET
 			// Verify client is at the right state
 			if (client.State != ClientStateCode.Verify)
 			{
-				Command error = new Command(Command.MessageTypeInfo, "STA");
+				Command error = new Command(Command.MessageTypeInfo, Command.ActionSTA);
 				error.AddParam("243");
 				error.AddParam(Server.GetErrors().GetMessage(43));
 				error.AddParam("FC", command.MessageType.ToString() + command.ActionType);
@@ -381,7 +381,7 @@ namespace ADCHNET
 			// Append the PID and password to the SALT and take the TIGER hash
 			byte[] pid = Base32.Decode(client.ClientId);
 			byte[] pass = Encoding.ASCII.GetBytes(Server.GetUsers().GetPassword(client.PrivateId));
-			byte[] salt = (byte[])client.Salt;
+			byte[] salt = client.Salt;
 			Tiger192 tiger = new Tiger192();
 			tiger.Initialize();
 			byte[] brand = new byte[pid.Length + pass.Length + salt.Length];
@@ -394,7 +394,7 @@ namespace ADCHNET
 			// Compare the two to determine if the client is legitimate
 			if (response != command.GetParam(0))
 			{
-				Command error = new Command(Command.MessageTypeInfo, "STA");
+				Command error = new Command(Command.MessageTypeInfo, Command.ActionSTA);
 				error.AddParam("223");
 				error.AddParam(Server.GetErrors().GetMessage(23));
 				client.Send(error.ToString());
@@ -427,7 +427,7 @@ namespace ADCHNET
 			// Verify client is at the right state
 			if (client.State != ClientStateCode.Normal)
 			{
-				Command error = new Command(Command.MessageTypeInfo, "STA");
+				Command error = new Command(Command.MessageTypeInfo, Command.ActionSTA);
 				error.AddParam("243");
 				error.AddParam(Server.GetErrors().GetMessage(43));
 				error.AddParam("FC", command.MessageType.ToString() + command.ActionType);

@@ -55,19 +55,19 @@ namespace ADCHNET
 
 					if (type == "string")
 					{
-						value = (string)el.GetAttribute("value");
+						value = el.GetAttribute("value");
 					}
 					else if (type == "int")
 					{
-						value = (int)int.Parse(el.GetAttribute("value"));
+						value = int.Parse(el.GetAttribute("value"));
 					}
 					else if (type == "long")
 					{
-						value = (long)long.Parse(el.GetAttribute("value"));
+						value = long.Parse(el.GetAttribute("value"));
 					}
 					else if (type == "bool")
 					{
-						value = (bool)bool.Parse(el.GetAttribute("value"));
+						value = bool.Parse(el.GetAttribute("value"));
 					}
 
 					SetValue(name, value);

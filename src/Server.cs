@@ -19,7 +19,7 @@ namespace ADCHNET{
 			this.mThreadCount = 0;
 			this.mClientManager = new ClientManager();
 			this.InitializeLog();
-			Logger.Log("ADCH.NET Hub Initialized. Version 0.2", LoggerEventCode.Hub);
+			Logger.Log("ADCH.NET Hub Initialized. Version " + Server.Version, LoggerEventCode.Hub);
 		}
 		
 		private void InitializeLog(){
