@@ -100,7 +100,7 @@ namespace ADCHNET
 		// Managing client events
 		//
 
-		public void OnClientAuthenicated(Client client)
+		public void OnClientAuthenticated(Client client)
 		{
 			// Send client infomration of all other clients to new client
 			Command command = null;
@@ -147,7 +147,7 @@ namespace ADCHNET
 
 		private void DispatchCommand(Client client, Command command)
 		{
-			bool unsupported = false;
+			bool supported = false;
 			bool valid = false;
 
 			// Commands carrying a session id must carry the sender's own
@@ -164,7 +164,7 @@ namespace ADCHNET
 				{
 					CommandHandler handler = (CommandHandler)entry.Value;
 					valid = handler(client, command);
-					unsupported = true;
+					supported = true;
 					break;
 				}
 			}
@@ -202,7 +202,7 @@ namespace ADCHNET
 
 			}
 
-			if (!unsupported)
+			if (!supported)
 			{
 				Logger.Log("Command Not Supported", LoggerEventCode.Client);
 			}
@@ -210,15 +210,12 @@ namespace ADCHNET
 
 		private void DispatchChatCommand(Client client, ChatCommand command)
 		{
-			bool unsupported = false;
-
 			foreach(DictionaryEntry entry in mChatCommandHandlers)
 			{
 				if ((string)entry.Key == command.Identifier)
 				{
 					ChatCommandHandler handler = (ChatCommandHandler)entry.Value;
 					handler(client, command);
-					unsupported = true;
 					break;
 				}
 			}
@@ -355,7 +352,7 @@ namespace ADCHNET
 
 					// Otherwise, user is who they claim to be
 					client.State = ClientStateCode.Normal;
-					OnClientAuthenicated(client);
+					OnClientAuthenticated(client);
 				}
 			}
 
@@ -404,7 +401,7 @@ namespace ADCHNET
 
 			// If they are, then set their state to normal and tell everyone else about them
 			client.State = ClientStateCode.Normal;
-			OnClientAuthenicated(client);
+			OnClientAuthenticated(client);
 			Command notify = client.GetInfo();
 
 			// Everyone except myself needs to see the inf

@@ -63,10 +63,10 @@ namespace ADCHNET{
 				Client cli = new Client(socket.Accept());
 				this.mClientManager.AddClient(cli);
 				cli.AddListener(this.mClientManager);
-				Thread client = new Thread( new ThreadStart(cli.Receive) );
-				client.Name = "ADCHNET_CLI_" + (this.mThreadCount++);
-				client.Start();
-				Logger.Log("Client Thread Started: " + client.Name, LoggerEventCode.Thread);
+				Thread thread = new Thread( new ThreadStart(cli.Receive) );
+				thread.Name = "ADCHNET_CLI_" + (this.mThreadCount++);
+				thread.Start();
+				Logger.Log("Client Thread Started: " + thread.Name, LoggerEventCode.Thread);
 			}
 		}
 		

@@ -126,21 +126,21 @@ namespace ADCHNET
 
 	public sealed class User
 	{
-		private string      mClientId;
+		private string      mPrivateId;
 		private string      mPassword;
 		private Hashtable	mPrivileges;
 
-		public User(string clientId, string password)
+		public User(string privateId, string password)
 		{
-			mClientId   = clientId;
+			mPrivateId  = privateId;
 			mPassword   = password;
 			mPrivileges = new Hashtable();
 		}
 
-		public string ClientId
+		public string PrivateId
 		{
 			get {
-				return mClientId;
+				return mPrivateId;
 			}
 		}
 
