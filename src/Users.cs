@@ -119,8 +119,8 @@ namespace ADCHNET
 		{
 			// Copies the values first, so the enumerator walks a snapshot unaffected by later adds
 			// or removals.
-			ArrayList user = new ArrayList(mUserTable.Values);
-			return new UserEnumerator(user);
+			ArrayList users = new ArrayList(mUserTable.Values);
+			return new UserEnumerator(users);
 		}
 	}
 
